@@ -1,0 +1,8 @@
+using Nop.Web.Framework.Models;
+
+namespace MelveVo.Plugin.Tax.TaxJar.Areas.Admin.Models
+{
+    public record TaxCategoryListModel : BasePagedListModel<TaxCategoryModel>
+    {
+    }
+}
