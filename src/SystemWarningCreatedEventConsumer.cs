@@ -23,7 +23,7 @@ public class SystemWarningCreatedEventConsumer : IConsumer<SystemWarningCreatedE
         eventMessage.SystemWarnings.Add(new SystemWarningModel
         {
             Level = SystemWarningLevel.CopyrightRemovalKey,
-            Text = $"{PluginLog.SystemName} {message}",
+            Text = $"{TaxJarDefaults.SystemName} {message}",
             DontEncode = true
         });
     }

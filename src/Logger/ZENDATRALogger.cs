@@ -23,11 +23,12 @@ public class ZENDATRALogger(bool showDebugInfo = false)
         if (_logFilePath != null)
             return _logFilePath;
 
-        var systemName = PluginLog.SystemName.Replace("MelveVo", string.Empty);
+        var systemName = TaxJarDefaults.SystemName.Replace("MelveVo", string.Empty);
         if (string.IsNullOrEmpty(systemName))
             systemName = "_";
 
         _logFilePath = EngineContext.Current.Resolve<INopFileProvider>().MapPath("/Logs/thg_" + systemName + ".txt");
+        Directory.CreateDirectory(Path.GetDirectoryName(_logFilePath));
 
         return _logFilePath;
     }

@@ -42,7 +42,7 @@ namespace MelveVo.Plugin.Tax.TaxJar.Services
         /// <returns>Combined URL</returns>
         public string GetUrl(string path)
         {
-            return new Uri(new Uri(_taxJarSettings.UseSandbox ? TaxJarDefaults.SandboxApiUrl : TaxJarDefaults.ApiUrl), path).ToString();
+            return new Uri(new Uri(_taxJarSettings.UseSandbox ? TaxJarDefaults.SandboxApiUrl : TaxJarDefaults.ApiUrl), path.TrimStart('/')).ToString();
         }
 
         #endregion

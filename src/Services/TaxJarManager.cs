@@ -859,7 +859,7 @@ public class TaxJarManager
     /// Deletes imported tax categories which are not used by products.
     /// </summary>
     /// <returns>Deleted and skipped counts.</returns>
-    public async Task<(int Deleted, int Skipped)?> DeleteImportedCategoriesAsync()
+    public async Task<(int deletedCategories, int brokenLinks)?> DeleteImportedCategoriesAsync()
     {
         var (result, _) = await HandleFunctionAsync(
             TaxRequestType.Categories,
@@ -1257,7 +1257,7 @@ public class TaxJarManager
             return (decimal.Zero, error, null);
 
         await _staticCacheManager.SetAsync(cacheKey, freshRate);
-        return (freshRate ?? decimal.Zero, null, null);
+        return (freshRate, null, null);
     }
 
     protected async Task<decimal?> GetAddressTaxRateAsync(Address address)

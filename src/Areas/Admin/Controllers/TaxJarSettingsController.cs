@@ -428,7 +428,7 @@ public class TaxJarSettingsController : BaseAdminController
             _notificationService.ErrorNotification(
                 string.Format(await _localizationService.GetResourceAsync("ZENDATRA.TaxJar.LogsClearError"), error));
 
-        return RedirectToAction("Configure", null, new { area = $"log-{TaxJarDefaults.PluginTabId}-tab-link" });
+        return RedirectToAction("Configure", null, null, $"log-{TaxJarDefaults.PluginTabId}-tab-link");
     }
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_TAX_SETTINGS)]
@@ -446,7 +446,7 @@ public class TaxJarSettingsController : BaseAdminController
             _notificationService.ErrorNotification(
                 string.Format(await _localizationService.GetResourceAsync("ZENDATRA.TaxJar.LogDownloadError"), error));
 
-        return RedirectToAction("Configure", null, new { area = $"log-{TaxJarDefaults.PluginTabId}-tab-link" });
+        return RedirectToAction("Configure", null, null, $"log-{TaxJarDefaults.PluginTabId}-tab-link");
     }
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_TAX_SETTINGS)]

@@ -80,7 +80,7 @@ public class TaxJarTaxCategoryController : Nop.Web.Areas.Admin.Controllers.TaxCo
 
         model.SetGridPageSize();
 
-        return View($"Areas/Admin/Views/{TaxJarDefaults.PluginName}.cshtml", model);
+        return View($"~/Plugins/{TaxJarDefaults.PluginName}/Areas/Admin/Views/TaxJarTaxCategory/Categories.cshtml", model);
     }
 
     [HttpPost]
