@@ -12,6 +12,7 @@ using Nop.Core.Domain.Customers;
 using Nop.Services;
 using Nop.Services.Common;
 using Nop.Services.Configuration;
+using Nop.Services.Customers;
 using Nop.Services.Localization;
 using Nop.Services.Messages;
 using Nop.Services.Security;
@@ -19,6 +20,7 @@ using Nop.Services.Tax;
 using Nop.Web.Areas.Admin.Controllers;
 using Nop.Web.Areas.Admin.Factories;
 using Nop.Web.Framework.Controllers;
+using Nop.Web.Framework.Models.Extensions;
 using Nop.Web.Framework.Mvc.Filters;
 using System.Text;
 
@@ -30,8 +32,10 @@ public class TaxJarSettingsController : BaseAdminController
 
     protected readonly TaxJarManager _taxJarManager;
     protected readonly TaxJarSettings _taxJarSettings;
+    protected readonly TaxTransactionLogService _taxTransactionLogService;
     protected readonly ZENDATRALogger _zendatraLogger;
     protected readonly IBaseAdminModelFactory _baseAdminModelFactory;
+    protected readonly ICustomerService _customerService;
     protected readonly IGenericAttributeService _genericAttributeService;
     protected readonly ILocalizationService _localizationService;
     protected readonly INotificationService _notificationService;
@@ -48,8 +52,10 @@ public class TaxJarSettingsController : BaseAdminController
     public TaxJarSettingsController(
         TaxJarManager taxJarManager,
         TaxJarSettings taxJarSettings,
+        TaxTransactionLogService taxTransactionLogService,
         ZENDATRALogger zendatraLogger,
         IBaseAdminModelFactory baseAdminModelFactory,
+        ICustomerService customerService,
         IGenericAttributeService genericAttributeService,
         ILocalizationService localizationService,
         INotificationService notificationService,
@@ -61,8 +67,10 @@ public class TaxJarSettingsController : BaseAdminController
     {
         _taxJarManager = taxJarManager;
         _taxJarSettings = taxJarSettings;
+        _taxTransactionLogService = taxTransactionLogService;
         _zendatraLogger = zendatraLogger;
         _baseAdminModelFactory = baseAdminModelFactory;
+        _customerService = customerService;
         _genericAttributeService = genericAttributeService;
         _localizationService = localizationService;
         _notificationService = notificationService;
@@ -290,6 +298,35 @@ public class TaxJarSettingsController : BaseAdminController
             await _localizationService.GetResourceAsync("ZENDATRA.TaxJar.Common.SettingsSaved"));
 
         return await Configure();
+    }
+
+    [HttpPost]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_TAX_SETTINGS)]
+    public async Task<IActionResult> LogList(TaxTransactionLogSearchModel searchModel)
+    {
+        var logs = await _taxTransactionLogService.GetTaxTransactionLogsAsync(
+            searchModel.RequestTypeId > 0 ? searchModel.RequestTypeId : null,
+            searchModel.CreatedFrom, searchModel.CreatedTo?.AddDays(1),
+            searchModel.Page - 1, searchModel.PageSize);
+
+        var model = await new TaxTransactionLogListModel().PrepareToGridAsync(searchModel, logs, () =>
+        {
+            return logs.SelectAwait(async log => new TaxTransactionLogModel
+            {
+                Id = log.Id,
+                RequestTypeId = log.RequestTypeId,
+                RequestType = await _localizationService.GetLocalizedEnumAsync((TaxRequestType)log.RequestTypeId),
+                StatusCode = log.StatusCode,
+                Url = log.Url,
+                RequestMessage = log.RequestMessage,
+                ResponseMessage = log.ResponseMessage,
+                CustomerId = log.CustomerId,
+                CustomerEmail = (await _customerService.GetCustomerByIdAsync(log.CustomerId))?.Email,
+                CreatedDate = log.CreatedDateUtc
+            });
+        });
+
+        return Json(model);
     }
 
     [HttpPost]
