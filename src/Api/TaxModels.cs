@@ -3,9 +3,9 @@ using Newtonsoft.Json;
 namespace MelveVo.Plugin.Tax.TaxJar.Api;
 
 /// <summary>
-/// Represents a request to calculate sales tax (POST /taxes)
+/// Represents the addresses and amounts that tax and transaction requests share
 /// </summary>
-public class TaxRequest
+public abstract class TaxAddressRequest
 {
     [JsonProperty("from_country")]
     public string FromCountry { get; set; }
@@ -45,7 +45,13 @@ public class TaxRequest
 
     [JsonProperty("exemption_type")]
     public string ExemptionType { get; set; }
+}
 
+/// <summary>
+/// Represents a request to calculate sales tax (POST /taxes)
+/// </summary>
+public class TaxRequest : TaxAddressRequest
+{
     [JsonProperty("line_items")]
     public List<TaxLineItem> LineItems { get; set; }
 }
