@@ -1190,8 +1190,7 @@ public class TaxJarManager
                 context.TaxAddress.ZipPostalCode,
                 context.TaxAddress.City,
                 context.TaxAddress.Address1);
-            if (_taxJarSettings.TaxRateByAddressCacheTime > 0)
-                addressCacheKey.CacheTime = _taxJarSettings.TaxRateByAddressCacheTime;
+            addressCacheKey.CacheTime = _taxJarSettings.TaxRateByAddressCacheTime;
 
             var cachedAddressRate = await _staticCacheManager.GetAsync<decimal?>(addressCacheKey, () => null);
             if (cachedAddressRate.HasValue)

@@ -28,6 +28,7 @@ namespace Nop.Data
     public class NopDataStore
     {
         private readonly Dictionary<string, IList> _tables = new();
+        private readonly Dictionary<string, int> _lastIds = new();
 
         public List<TEntity> Table<TEntity>() where TEntity : BaseEntity
         {
@@ -42,6 +43,17 @@ namespace Nop.Data
                 }
 
                 return (List<TEntity>)table;
+            }
+        }
+
+        /// <summary>A new identity value: never one that a deleted row had</summary>
+        public int NextId<TEntity>() where TEntity : BaseEntity
+        {
+            var table = Table<TEntity>();
+            lock (_tables)
+            {
+                var id = Math.Max(_lastIds.GetValueOrDefault(typeof(TEntity).Name), table.Count == 0 ? 0 : table.Max(item => item.Id)) + 1;
+                return _lastIds[typeof(TEntity).Name] = id;
             }
         }
 
@@ -110,11 +122,9 @@ namespace Nop.Data
 
         public async Task InsertAsync(TEntity entity, bool publishEvent = true)
         {
+            entity.Id = dataStore.NextId<TEntity>();
             lock (List)
-            {
-                entity.Id = List.Count == 0 ? 1 : List.Max(item => item.Id) + 1;
                 List.Add(entity);
-            }
 
             if (publishEvent)
                 await eventPublisher.PublishAsync(new EntityInsertedEvent<TEntity>(entity));
