@@ -190,7 +190,7 @@ public static class InstallLocaleResources
     /// <returns>A task that represents the asynchronous operation</returns>
     public static async Task UpdateAsync()
     {
-        await EngineContext.Current.Resolve<ILocalizationService>().AddOrUpdateLocaleResourceAsync(_resources);
+        await InstallAsync();
     }
 
     #endregion

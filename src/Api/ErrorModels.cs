@@ -25,8 +25,6 @@ public class TaxJarApiException : Exception
         : base($"TaxJar API error {statusCode}{(string.IsNullOrEmpty(error) ? string.Empty : $" ({error})")}: {detail}")
     {
         StatusCode = statusCode;
-        Error = error;
-        Detail = detail;
     }
 
     #endregion
@@ -37,16 +35,6 @@ public class TaxJarApiException : Exception
     /// Gets the HTTP status code
     /// </summary>
     public int StatusCode { get; }
-
-    /// <summary>
-    /// Gets the error name
-    /// </summary>
-    public string Error { get; }
-
-    /// <summary>
-    /// Gets the error detail
-    /// </summary>
-    public string Detail { get; }
 
     /// <summary>
     /// Gets a value indicating whether the transaction already exists (422)

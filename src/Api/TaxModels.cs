@@ -187,8 +187,6 @@ public class TaxBreakdown
 /// </summary>
 public class TaxBreakdownLineItem
 {
-    [JsonProperty("id")]
-    public string Id { get; set; }
 }
 
 /// <summary>

@@ -911,9 +911,9 @@ public class TaxJarManager
     /// </summary>
     public async Task DeleteAttributesAsync()
     {
-        await _genericAttributeRepository.DeleteAsync(attribute => attribute.KeyGroup == nameof(TaxCategory) &&
+        await _genericAttributeRepository.DeleteAsync(attribute => attribute.Key == TaxJarDefaults.ExemptionTypeAttribute ||
+            attribute.KeyGroup == nameof(TaxCategory) &&
             (attribute.Key == TaxJarDefaults.ProductTaxCodeAttribute ||
-            attribute.Key == TaxJarDefaults.ExemptionTypeAttribute ||
             attribute.Key == TaxJarDefaults.CategoryDescriptionAttribute ||
             attribute.Key == TaxJarDefaults.CategoryImportedAttribute));
     }

@@ -4,6 +4,7 @@ using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Cms;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Configuration;
+using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Tax;
 using Nop.Data;
 using Nop.Services.Common;
@@ -161,9 +162,12 @@ public class PluginTests(Host host)
             //seeded as version 0.99 with settings version 99: updated when the host started
             Assert.Equal(("test-token", 100, true, true, "All", "81100"), await StateAsync());
 
+            await host.PostAsync("/Admin/Customer/Edit/5", ("Id", "5"), ("Email", "anne@example.com"), (TaxJarDefaults.ExemptionTypeAttribute, "marketplace"));
             await host.PostAsync("/Admin/Plugins/Uninstall", ("systemName", TaxJarDefaults.SystemName));
             Assert.Equal((null, 0, false, false, "ZENDATRA.TaxJar.Common.All", null), await StateAsync());
             Assert.False(store.HasTable("TaxTransactionLog"));
+            using (var s = new Scope(host))
+                Assert.Null(await s.AttributeAsync(new Customer { Id = 5 }, TaxJarDefaults.ExemptionTypeAttribute));
 
             await host.PostAsync("/Admin/Plugins/Install", ("systemName", TaxJarDefaults.SystemName));
             Assert.Equal(("", 100, false, true, "All", null), await StateAsync());

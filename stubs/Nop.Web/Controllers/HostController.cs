@@ -75,7 +75,7 @@ public class HostController(PluginService pluginService, IEventPublisher eventPu
     [HttpPost("Admin/Customer/Edit/{id:int}")]
     public async Task<IActionResult> EditCustomer(CustomerModel model)
     {
-        await eventPublisher.PublishAsync(new ModelReceivedEvent<BaseNopModel>(model, ModelState));
+        await eventPublisher.PublishAsync(new ModelReceivedEvent<BaseNopModel>(model));
         var customer = await customerService.GetCustomerByIdAsync(model.Id);
         customer.Email = model.Email;
         customer.IsTaxExempt = model.IsTaxExempt;
@@ -97,7 +97,7 @@ public class HostController(PluginService pluginService, IEventPublisher eventPu
     [HttpPost("Admin/CustomerRole/Edit/{id:int}")]
     public async Task<IActionResult> EditCustomerRole(CustomerRoleModel model)
     {
-        await eventPublisher.PublishAsync(new ModelReceivedEvent<BaseNopModel>(model, ModelState));
+        await eventPublisher.PublishAsync(new ModelReceivedEvent<BaseNopModel>(model));
         var role = await customerService.GetCustomerRoleByIdAsync(model.Id);
         role.Name = model.Name;
         role.TaxExempt = model.TaxExempt;
@@ -126,7 +126,6 @@ public class HostController(PluginService pluginService, IEventPublisher eventPu
         if (order == null)
             return NotFound();
 
-        var previousStatus = order.OrderStatus;
         switch (operation)
         {
             case "place":
@@ -138,14 +137,14 @@ public class HostController(PluginService pluginService, IEventPublisher eventPu
                 order.PaymentStatus = PaymentStatus.Paid;
                 order.OrderStatus = OrderStatus.Processing;
                 await orderRepository.UpdateAsync(order);
-                await eventPublisher.PublishAsync(new OrderStatusChangedEvent(order, previousStatus));
+                await eventPublisher.PublishAsync(new OrderStatusChangedEvent(order));
                 await eventPublisher.PublishAsync(new OrderPaidEvent(order));
                 break;
             case "complete":
             case "cancel":
                 order.OrderStatus = operation == "complete" ? OrderStatus.Complete : OrderStatus.Cancelled;
                 await orderRepository.UpdateAsync(order);
-                await eventPublisher.PublishAsync(new OrderStatusChangedEvent(order, previousStatus));
+                await eventPublisher.PublishAsync(new OrderStatusChangedEvent(order));
                 break;
             case "refund":
                 amount = amount > 0 ? Math.Min(amount, order.OrderTotal - order.RefundedAmount) : order.OrderTotal - order.RefundedAmount;

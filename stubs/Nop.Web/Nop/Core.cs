@@ -53,28 +53,18 @@ namespace Nop.Core
 
     public interface IPagedList<T> : IList<T>
     {
-        int PageIndex { get; }
-        int PageSize { get; }
         int TotalCount { get; }
-        int TotalPages { get; }
     }
 
     public class PagedList<T> : List<T>, IPagedList<T>
     {
-        public PagedList(IList<T> source, int pageIndex, int pageSize, int? totalCount = null)
+        public PagedList(IList<T> source, int pageIndex, int pageSize)
         {
-            pageSize = Math.Max(pageSize, 1);
-            TotalCount = totalCount ?? source.Count;
-            TotalPages = TotalCount / pageSize + (TotalCount % pageSize > 0 ? 1 : 0);
-            PageIndex = pageIndex;
-            PageSize = pageSize;
-            AddRange(totalCount.HasValue ? source : source.Skip(pageIndex * pageSize).Take(pageSize));
+            TotalCount = source.Count;
+            AddRange(source.Skip(pageIndex * Math.Max(pageSize, 1)).Take(pageSize));
         }
 
-        public int PageIndex { get; }
-        public int PageSize { get; }
         public int TotalCount { get; }
-        public int TotalPages { get; }
     }
 }
 

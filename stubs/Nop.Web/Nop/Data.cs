@@ -17,7 +17,7 @@ namespace Nop.Data
         Task<TEntity> GetByIdAsync(int? id);
         Task<IList<TEntity>> GetAllAsync(Func<IQueryable<TEntity>, IQueryable<TEntity>> func = null);
         Task<IPagedList<TEntity>> GetAllPagedAsync(Func<IQueryable<TEntity>, IQueryable<TEntity>> func = null,
-            int pageIndex = 0, int pageSize = int.MaxValue, bool getOnlyTotalCount = false);
+            int pageIndex = 0, int pageSize = int.MaxValue);
         Task InsertAsync(TEntity entity, bool publishEvent = true);
         Task UpdateAsync(TEntity entity, bool publishEvent = true);
         Task DeleteAsync(TEntity entity, bool publishEvent = true);
@@ -112,13 +112,8 @@ namespace Nop.Data
             Task.FromResult<IList<TEntity>>((func?.Invoke(Table) ?? Table).ToList());
 
         public Task<IPagedList<TEntity>> GetAllPagedAsync(Func<IQueryable<TEntity>, IQueryable<TEntity>> func = null,
-            int pageIndex = 0, int pageSize = int.MaxValue, bool getOnlyTotalCount = false)
-        {
-            var query = (func?.Invoke(Table) ?? Table).ToList();
-            return Task.FromResult<IPagedList<TEntity>>(getOnlyTotalCount
-                ? new PagedList<TEntity>([], pageIndex, pageSize, query.Count)
-                : new PagedList<TEntity>(query, pageIndex, pageSize));
-        }
+            int pageIndex = 0, int pageSize = int.MaxValue) =>
+            Task.FromResult<IPagedList<TEntity>>(new PagedList<TEntity>((func?.Invoke(Table) ?? Table).ToList(), pageIndex, pageSize));
 
         public async Task InsertAsync(TEntity entity, bool publishEvent = true)
         {
@@ -171,12 +166,10 @@ namespace Nop.Data.Migrations
 {
     public enum MigrationProcessType
     {
-        NoMatter,
-        Installation,
-        Update
+        Installation
     }
 
-    public class NopMigrationAttribute(string dateTime, string description, MigrationProcessType targetMigrationProcess = MigrationProcessType.NoMatter)
+    public class NopMigrationAttribute(string dateTime, string description, MigrationProcessType targetMigrationProcess)
         : MigrationAttribute(DateTime.Parse(dateTime, System.Globalization.CultureInfo.InvariantCulture).Ticks, description)
     {
         public MigrationProcessType TargetMigrationProcess { get; } = targetMigrationProcess;

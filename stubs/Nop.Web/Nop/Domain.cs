@@ -65,7 +65,6 @@ namespace Nop.Core.Domain.Customers
     public class Customer : BaseEntity
     {
         public string Email { get; set; }
-        public string Username { get; set; }
         public bool IsTaxExempt { get; set; }
         public int? BillingAddressId { get; set; }
         public int? ShippingAddressId { get; set; }
@@ -207,10 +206,9 @@ namespace Nop.Core.Domain.Orders
         public Order Order { get; } = order;
     }
 
-    public class OrderStatusChangedEvent(Order order, OrderStatus previousOrderStatus)
+    public class OrderStatusChangedEvent(Order order)
     {
         public Order Order { get; } = order;
-        public OrderStatus PreviousOrderStatus { get; } = previousOrderStatus;
     }
 
     public class OrderRefundedEvent(Order order, decimal amount)
@@ -248,7 +246,6 @@ namespace Nop.Core.Domain.Shipping
         public string StateAbbreviation { get; set; }
         public string CountryCode { get; set; }
         public string ZipPostalCode { get; set; }
-        public decimal PickupFee { get; set; }
     }
 }
 

@@ -586,11 +586,7 @@ namespace Nop.Services.Plugins
         public string FriendlyName { get; set; }
         public string SystemName { get; set; }
         public string Version { get; set; }
-        public IList<string> SupportedVersions { get; set; } = [];
-        public string Author { get; set; }
-        public int DisplayOrder { get; set; }
         public string FileName { get; set; }
-        public string Description { get; set; }
         [Newtonsoft.Json.JsonIgnore] public Type PluginType { get; set; }
         [Newtonsoft.Json.JsonIgnore] public System.Reflection.Assembly ReferencedAssembly { get; set; }
 

@@ -48,16 +48,14 @@ namespace Nop.Web.Framework.Models
     {
         public int Page => Length > 0 ? Start / Length + 1 : 1;
         public int PageSize => Length;
-        public string AvailablePageSizes { get; set; }
         public string Draw { get; set; }
         public int Start { get; set; }
         public int Length { get; set; }
 
-        public void SetGridPageSize(int pageSize = 15, string availablePageSizes = "15, 50, 100")
+        public void SetGridPageSize(int pageSize = 15)
         {
             Start = 0;
             Length = pageSize;
-            AvailablePageSizes = availablePageSizes;
         }
     }
 
@@ -157,10 +155,9 @@ namespace Nop.Web.Framework.Controllers
 
 namespace Nop.Web.Framework.Events
 {
-    public class ModelReceivedEvent<T>(T model, ModelStateDictionary modelState)
+    public class ModelReceivedEvent<T>(T model)
     {
         public T Model { get; } = model;
-        public ModelStateDictionary ModelState { get; } = modelState;
     }
 }
 
@@ -351,11 +348,8 @@ namespace Nop.Web.Areas.Admin.Models.Common
 
     public enum SystemWarningLevel
     {
-        Pass,
-        Recommendation,
         CopyrightRemovalKey,
-        Warning,
-        Fail
+        Warning
     }
 
     public partial record SystemWarningModel : BaseNopModel
