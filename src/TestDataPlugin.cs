@@ -22,6 +22,8 @@ public class TestDataPlugin
     {
         public LicenseStatus Status { get; set; }
 
+        public bool IsGranted => Status is LicenseStatus.Valid or LicenseStatus.Trial;
+
         public string TrialEnd { get; set; }
 
         public List<string> Errors { get; } = [];
@@ -137,12 +139,18 @@ public class TestDataPlugin
     }
 
     /// <summary>
+    /// Prepares the cache key of the licence state of the current store
+    /// </summary>
+    protected async Task<CacheKey> PrepareLicenseCacheKeyAsync() =>
+        _staticCacheManager.PrepareKeyForDefaultCache(TaxJarDefaults.LicenseCacheKey, await GetStoreUrlAsync());
+
+    /// <summary>
     /// Caches the licence state (a blocking one for a short time)
     /// </summary>
     protected async Task CacheLicenseInfoAsync(LicenseInfo info)
     {
-        var cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(TaxJarDefaults.LicenseCacheKey, await GetStoreUrlAsync());
-        cacheKey.CacheTime = info.Status is LicenseStatus.Valid or LicenseStatus.Trial
+        var cacheKey = await PrepareLicenseCacheKeyAsync();
+        cacheKey.CacheTime = info.IsGranted
             ? TaxJarDefaults.AccountCacheTime
             : TaxJarDefaults.FailedAccountCacheTime;
 
@@ -157,7 +165,7 @@ public class TestDataPlugin
         if (_licenseInfo != null)
             return _licenseInfo;
 
-        var cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(TaxJarDefaults.LicenseCacheKey, await GetStoreUrlAsync());
+        var cacheKey = await PrepareLicenseCacheKeyAsync();
         _licenseInfo = await _staticCacheManager.GetAsync<LicenseInfo>(cacheKey, (LicenseInfo)null);
         if (_licenseInfo != null)
             return _licenseInfo;
@@ -185,7 +193,7 @@ public class TestDataPlugin
     public async Task<string> GetMessageAboutLicenceAsync()
     {
         var info = await GetLicenseInfoAsync();
-        if (info.Status is LicenseStatus.Valid or LicenseStatus.Trial)
+        if (info.IsGranted)
             return null;
 
         return string.Format(await _localizationService.GetResourceAsync("ZENDATRA.TaxJar.License.Message"),
@@ -224,7 +232,7 @@ public class TestDataPlugin
     public async Task<bool> RenewTrialPeriodAsync()
     {
         _licenseInfo = await RequestLicenseAsync("trial");
-        if (_licenseInfo.Status is not (LicenseStatus.Valid or LicenseStatus.Trial))
+        if (!_licenseInfo.IsGranted)
             return false;
 
         await CacheLicenseInfoAsync(_licenseInfo);

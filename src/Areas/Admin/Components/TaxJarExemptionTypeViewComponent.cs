@@ -85,7 +85,7 @@ public class TaxJarExemptionTypeViewComponent : NopViewComponent
         model.ExemptionTypes.AddRange(TaxJarDefaults.ExemptionTypes
             .Select(type => new SelectListItem(type, type, string.Equals(type, exemptionType, StringComparison.Ordinal))));
 
-        return View("~/Plugins/Tax.TaxJar/Areas/Admin/Views/ExemptionType/ExemptionType.cshtml", model);
+        return View($"~/Plugins/{TaxJarDefaults.PluginName}/Areas/Admin/Views/ExemptionType/ExemptionType.cshtml", model);
     }
 
     #endregion
