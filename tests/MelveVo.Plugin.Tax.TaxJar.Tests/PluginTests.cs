@@ -163,11 +163,15 @@ public class PluginTests(Host host)
             Assert.Equal(("test-token", 100, true, true, "All", "81100"), await StateAsync());
 
             await host.PostAsync("/Admin/Customer/Edit/5", ("Id", "5"), ("Email", "anne@example.com"), (TaxJarDefaults.ExemptionTypeAttribute, "marketplace"));
+            await host.PostAsync("/Admin/CustomerRole/Edit/3", ("Id", "3"), ("Name", "Wholesalers"), (TaxJarDefaults.ExemptionTypeAttribute, "wholesale"));
             await host.PostAsync("/Admin/Plugins/Uninstall", ("systemName", TaxJarDefaults.SystemName));
             Assert.Equal((null, 0, false, false, "ZENDATRA.TaxJar.Common.All", null), await StateAsync());
             Assert.False(store.HasTable("TaxTransactionLog"));
             using (var s = new Scope(host))
+            {
                 Assert.Null(await s.AttributeAsync(new Customer { Id = 5 }, TaxJarDefaults.ExemptionTypeAttribute));
+                Assert.Null(await s.AttributeAsync(new CustomerRole { Id = 3 }, TaxJarDefaults.ExemptionTypeAttribute));
+            }
 
             await host.PostAsync("/Admin/Plugins/Install", ("systemName", TaxJarDefaults.SystemName));
             Assert.Equal(("", 100, false, true, "All", null), await StateAsync());
