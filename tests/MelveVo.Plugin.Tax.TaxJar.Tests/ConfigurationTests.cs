@@ -14,7 +14,7 @@ using Nop.Data;
 namespace MelveVo.Plugin.Tax.TaxJar.Tests;
 
 /// <summary>
-/// The configuration page (J7–J13) through the host, as the admin uses it, and the debug log file (J22).
+/// The configuration page through the host, as the admin uses it, and the debug log file.
 /// </summary>
 [Collection("host")]
 public class ConfigurationTests(Host host)
@@ -22,7 +22,7 @@ public class ConfigurationTests(Host host)
     private const string Page = "/Admin/TaxJar/Configure";
 
     [Fact]
-    public async Task J7_ConfigurationPage_SettingsLicenceNexusAndLogFilter()
+    public async Task ConfigurationPage_SettingsLicenceNexusAndLogFilter()
     {
         var page = await host.Web.GetStringAsync(Page);
 
@@ -35,7 +35,7 @@ public class ConfigurationTests(Host host)
     }
 
     [Fact]
-    public async Task J8_SaveSettings_Normalized()
+    public async Task SaveSettings_Normalized()
     {
         var (page, saved) = await host.PostConfigurationAsync(("save", ""), ("ApiToken", " sandbox-token "), ("UseSandbox", "true"),
             ("EnableLogging", "true"), ("TransactionSyncEventId", "9"), ("TaxOriginAddressTypeId", "2"), ("TaxTotalCacheTime", "5"),
@@ -60,7 +60,7 @@ public class ConfigurationTests(Host host)
     }
 
     [Fact]
-    public async Task J9_CheckCredentials_ShowsNexusRegions() =>
+    public async Task CheckCredentials_ShowsNexusRegions() =>
         Assert.Contains("The credentials are valid. Nexus regions: CA, NY, WA, BC, DE", await host.PostAsync(Page, ("check-credentials", "")));
 
     [Fact]
@@ -79,7 +79,7 @@ public class ConfigurationTests(Host host)
     }
 
     [Fact]
-    public async Task J10_TestTax_ForAnAddress()
+    public async Task TestTax_ForAnAddress()
     {
         var page = await host.PostAsync(Page, ("test-tax", ""), ("ApiToken", "test-token"), ("TestAddress.CountryId", "1"),
             ("TestAddress.StateProvinceId", "2"), ("TestAddress.City", "New York"), ("TestAddress.ZipPostalCode", "10001"));
@@ -89,7 +89,7 @@ public class ConfigurationTests(Host host)
     }
 
     [Fact]
-    public async Task J11_OriginAddressTypeChange_LinkOrWarning()
+    public async Task OriginAddressTypeChange_LinkOrWarning()
     {
         using var s = new Scope(host);
         var controller = s.Controller<TaxJarSettingsController>();
@@ -108,7 +108,7 @@ public class ConfigurationTests(Host host)
     }
 
     [Fact]
-    public async Task J12_DebugLogFile_DownloadedAndCleared()
+    public async Task DebugLogFile_DownloadedAndCleared()
     {
         using (var s = new Scope(host))
         {
@@ -127,7 +127,7 @@ public class ConfigurationTests(Host host)
     }
 
     [Fact]
-    public async Task J13_RequestLog_ByTypeAndDates_NewestFirst()
+    public async Task RequestLog_ByTypeAndDates_NewestFirst()
     {
         using (var s = new Scope(host))
         {
@@ -149,7 +149,7 @@ public class ConfigurationTests(Host host)
     }
 
     [Fact]
-    public async Task J22_DebugLog_WrittenOnlyWhenShowDebugInfoIsOn()
+    public async Task DebugLog_WrittenOnlyWhenShowDebugInfoIsOn()
     {
         var street = Guid.NewGuid().ToString();
         string path = null;

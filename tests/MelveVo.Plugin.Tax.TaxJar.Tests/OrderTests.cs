@@ -8,8 +8,8 @@ using Nop.Services.Events;
 namespace MelveVo.Plugin.Tax.TaxJar.Tests;
 
 /// <summary>
-/// Orders reported to TaxJar (J3: behind the licence check, through TaxJarManager), refunds and deletions through the
-/// host's order actions (J4, J5), "tax calculation only" (J6), and the rules of transactions.
+/// Orders reported to TaxJar (behind the licence check, through TaxJarManager), refunds and deletions through the
+/// host's order actions, "tax calculation only", and the rules of transactions.
 /// Each test's order: 2 books 40.00 and a T-shirt 25.00 to Los Angeles, 7.50 shipping, 6.50 tax, 79.00 in all.
 /// </summary>
 [Collection("host")]
@@ -27,7 +27,7 @@ public class OrderTests(Host host)
     }
 
     [Fact]
-    public async Task J3_OrderReported_CreatedThenUpdated_TransactionIdKept()
+    public async Task OrderReported_CreatedThenUpdated_TransactionIdKept()
     {
         using var s = new Scope(host);
         var order = await s.OrderAsync();
@@ -42,7 +42,7 @@ public class OrderTests(Host host)
     }
 
     [Fact]
-    public async Task J4_OrderRefunded_RefundReported()
+    public async Task OrderRefunded_RefundReported()
     {
         var order = await ReportedOrderAsync();
         await host.Web.PostAsync($"/Admin/Orders/{order.Id}/refund?amount=20", null);
@@ -54,7 +54,7 @@ public class OrderTests(Host host)
     }
 
     [Fact]
-    public async Task J5_OrderCancelledVoidedOrDeleted_TransactionAndRefundsDeleted()
+    public async Task OrderCancelledVoidedOrDeleted_TransactionAndRefundsDeleted()
     {
         foreach (var operation in new[] { "cancel", "void", "delete" })
         {
@@ -76,7 +76,7 @@ public class OrderTests(Host host)
     }
 
     [Fact]
-    public async Task J6_TaxCalculationOnly_NoRefundNoDeletion()
+    public async Task TaxCalculationOnly_NoRefundNoDeletion()
     {
         var order = await ReportedOrderAsync();
         using var s = new Scope(host);

@@ -17,8 +17,8 @@ using Nop.Services.Tax;
 namespace MelveVo.Plugin.Tax.TaxJar.Tests;
 
 /// <summary>
-/// The licence (J14 and the check in force), tax categories (J15–J17), the exemption-type widget (J18), the plugin's
-/// install, uninstall and update (J20) and its configuration link (J21), mostly through the host's own pages.
+/// The licence and its check in force, tax categories, the exemption-type widget, the plugin's
+/// install, uninstall and update and its configuration link, mostly through the host's own pages.
 /// </summary>
 [Collection("host")]
 public class PluginTests(Host host)
@@ -43,7 +43,7 @@ public class PluginTests(Host host)
     }
 
     [Fact]
-    public async Task J14_Licence_SystemWarning_SerialReRegistered_TrialRefused()
+    public async Task Licence_SystemWarning_SerialReRegistered_TrialRefused()
     {
         Assert.Contains("CopyrightRemovalKey: MelveVo.Tax.TaxJar " + Blocked, await host.Web.GetStringAsync("/Admin/SystemWarnings"));
 
@@ -58,7 +58,7 @@ public class PluginTests(Host host)
     }
 
     [Fact]
-    public async Task J15_TaxCategoriesPage_WithProductTaxCodes()
+    public async Task TaxCategoriesPage_WithProductTaxCodes()
     {
         Assert.Contains("<option value=\"81100\">Books (81100)</option>", await host.Web.GetStringAsync("/Admin/Tax/Categories"));
 
@@ -68,7 +68,7 @@ public class PluginTests(Host host)
     }
 
     [Fact]
-    public async Task J16_TaxCategory_AddedUpdatedDeleted_WithItsCode()
+    public async Task TaxCategory_AddedUpdatedDeleted_WithItsCode()
     {
         const string Controller = "/Admin/TaxJarTaxCategory/";
         async Task<(string Name, string Code)> CategoryAsync(string name)
@@ -92,7 +92,7 @@ public class PluginTests(Host host)
     }
 
     [Fact]
-    public async Task J17_TaxJarCategories_Imported_UnusedImportedDeleted()
+    public async Task TaxJarCategories_Imported_UnusedImportedDeleted()
     {
         //TaxJar's ten less the four whose codes the seeded categories have
         Assert.Contains("6 TaxJar categories have been imported.", await host.PostAsync("/Admin/Tax/Categories", ("importCategories", "")));
@@ -121,7 +121,7 @@ public class PluginTests(Host host)
     }
 
     [Fact]
-    public async Task J18_ExemptionTypeWidget_ShownAndSaved_ExemptCustomerPaysNoTax()
+    public async Task ExemptionTypeWidget_ShownAndSaved_ExemptCustomerPaysNoTax()
     {
         Assert.Contains("name=\"ZENDATRATaxJarExemptionType\"", await host.Web.GetStringAsync("/Admin/CustomerRole/Edit/3"));
         Assert.Contains("<option value=\"wholesale\">wholesale</option>", await host.Web.GetStringAsync("/Admin/Customer/Edit/3"));
@@ -142,7 +142,7 @@ public class PluginTests(Host host)
     }
 
     [Fact]
-    public async Task J20_Plugin_UpdatedAtStart_Uninstalled_Installed()
+    public async Task Plugin_UpdatedAtStart_Uninstalled_Installed()
     {
         var store = host.App.Services.GetRequiredService<NopDataStore>();
         var settingRows = store.Table<Setting>().Select(row => (row.Id, row.Name, row.Value)).ToList();
@@ -194,6 +194,6 @@ public class PluginTests(Host host)
     }
 
     [Fact]
-    public async Task J21_PluginList_LinksToConfigurationPage() =>
+    public async Task PluginList_LinksToConfigurationPage() =>
         Assert.Contains("<a href=\"/Admin/TaxJar/Configure\">Configure</a>", await host.Web.GetStringAsync("/Admin/Plugins"));
 }

@@ -14,7 +14,7 @@ using Nop.Services.Tax;
 namespace MelveVo.Plugin.Tax.TaxJar.Tests;
 
 /// <summary>
-/// Tax rates and cart totals (J1, J2, J19) from behind the licence check, and the rules they rest on.
+/// Tax rates and cart totals, the customer's cached rates cleared on a change, from behind the licence check, and the rules they rest on.
 /// Seeded: origin San Francisco; customers 2 Los Angeles (10 %), 3 New York (8.875 %), 4 Austin TX (no nexus),
 /// 5 Vancouver BC, 6 Berlin, 8 without address; tax categories 1 books 81100, 2 apparel 20010, 3 food 40030.
 /// </summary>
@@ -41,14 +41,14 @@ public class TaxTests(Host host)
     }
 
     [Fact]
-    public async Task J1_TaxRate_ForProductCategoryAndCustomerAddress()
+    public async Task TaxRate_ForProductCategoryAndCustomerAddress()
     {
         using var s = new Scope(host);
         Assert.Equal((10m, null, null), await RateAsync(s, 2, 1));
     }
 
     [Fact]
-    public async Task J2_TaxTotal_ForCartWithCheckoutAttributeAndShipping()
+    public async Task TaxTotal_ForCartWithCheckoutAttributeAndShipping()
     {
         using var s = new Scope(host);
         var request = await CartAsync(s, 2);
@@ -61,7 +61,7 @@ public class TaxTests(Host host)
     }
 
     [Fact]
-    public async Task J19_CustomerChange_ClearsThatCustomersCachedRates()
+    public async Task CustomerChange_ClearsThatCustomersCachedRates()
     {
         using var s = new Scope(host);
         var since = DateTime.UtcNow;
