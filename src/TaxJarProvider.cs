@@ -179,7 +179,7 @@ namespace MelveVo.Plugin.Tax.TaxJar
             if (!string.IsNullOrEmpty(licenseMessage))
                 return new() { Errors = [licenseMessage] };
 
-            var (taxRate, error, cacheHash) = await _taxJarManager.GetTaxRateAsync(taxRateRequest, taxContext);
+            var (taxRate, error, logMessage) = await _taxJarManager.GetTaxRateAsync(taxRateRequest, taxContext);
 
             if (_taxJarSettings.showDebugInfo)
             {
@@ -189,9 +189,9 @@ namespace MelveVo.Plugin.Tax.TaxJar
                     $"{Environment.NewLine}Address: {taxAddress.Address1}, {taxAddress.City}, {taxAddress.ZipPostalCode}, " +
                     $"stateProvinceId {taxAddress.StateProvinceId}, countryId {taxAddress.CountryId}{Environment.NewLine}" +
                     $"Rate: {taxRate}, Error: {error}" +
-                    (string.IsNullOrEmpty(cacheHash) ? string.Empty : $", Cache: {cacheHash}");
+                    (string.IsNullOrEmpty(logMessage) ? string.Empty : $", Cache: {logMessage}");
 
-                if (string.IsNullOrEmpty(cacheHash))
+                if (string.IsNullOrEmpty(logMessage))
                     await LogMessageAsync(message);
                 else
                     await LogOncePerRequestAsync($"TaxJarTaxRateLog{taxRateRequest.Customer.Id}", message);

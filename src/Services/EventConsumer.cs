@@ -131,9 +131,9 @@ namespace MelveVo.Plugin.Tax.TaxJar.Services
                 return;
             }
 
-            var (transaction, requestInfo) = await _taxJarManager.SyncOrderTransactionAsync(order);
-            await LogMessageAsync($"{eventName}. Order #{order.Id} (Number: {order.CustomOrderNumber}). TaxJar Transaction Sync. Id: {transaction?.TransactionId}, Amount: {transaction?.Amount}, Tax: {transaction?.SalesTax}. {requestInfo}" +
-                (transaction == null && string.IsNullOrEmpty(requestInfo) ? "It's possible that the sync event was handled by another thread." : string.Empty));
+            var (transaction, error) = await _taxJarManager.SyncOrderTransactionAsync(order);
+            await LogMessageAsync($"{eventName}. Order #{order.Id} (Number: {order.CustomOrderNumber}). TaxJar Transaction Sync. Id: {transaction?.TransactionId}, Amount: {transaction?.Amount}, Tax: {transaction?.SalesTax}. {error}" +
+                (transaction == null && string.IsNullOrEmpty(error) ? "It's possible that the sync event was handled by another thread." : string.Empty));
         }
 
         #endregion

@@ -859,7 +859,7 @@ public class TaxJarManager
     /// Deletes imported tax categories which are not used by products.
     /// </summary>
     /// <returns>Deleted and skipped counts.</returns>
-    public async Task<(int deletedCategories, int brokenLinks)?> DeleteImportedCategoriesAsync()
+    public async Task<(int Deleted, int Skipped)?> DeleteImportedCategoriesAsync()
     {
         var (result, _) = await HandleFunctionAsync(
             TaxRequestType.Categories,
@@ -1172,8 +1172,8 @@ public class TaxJarManager
     /// </summary>
     /// <param name="taxRateRequest">Nop tax rate request.</param>
     /// <param name="context">Provider state.</param>
-    /// <returns>Tax rate and error.</returns>
-    public async Task<(decimal TaxRate, string LogMessage, string Error)> GetTaxRateAsync(TaxRateRequest taxRateRequest, TaxTotalContext context)
+    /// <returns>Tax rate, error and log message.</returns>
+    public async Task<(decimal TaxRate, string Error, string LogMessage)> GetTaxRateAsync(TaxRateRequest taxRateRequest, TaxTotalContext context)
     {
         if (!await IsAddressAllowedAsync(context.TaxAddress))
             return (decimal.Zero, null, "Address is not allowed for tax calculation.");

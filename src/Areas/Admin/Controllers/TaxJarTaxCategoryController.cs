@@ -216,11 +216,11 @@ public class TaxJarTaxCategoryController : Nop.Web.Areas.Admin.Controllers.TaxCo
         if (result.HasValue)
         {
             _notificationService.SuccessNotification(
-                string.Format(await _localizationService.GetResourceAsync("Plugins.Tax.TaxJar.Category.ImportedNumber.Deleted"), result.Value.deletedCategories));
-            if (result.Value.brokenLinks > 0)
+                string.Format(await _localizationService.GetResourceAsync("Plugins.Tax.TaxJar.Category.ImportedNumber.Deleted"), result.Value.Deleted));
+            if (result.Value.Skipped > 0)
             {
                 _notificationService.WarningNotification(
-                    string.Format(await _localizationService.GetResourceAsync("Plugins.Tax.TaxJar.Category.ImportedNumber.BrokenLinks"), result.Value.brokenLinks));
+                    string.Format(await _localizationService.GetResourceAsync("Plugins.Tax.TaxJar.Category.ImportedNumber.BrokenLinks"), result.Value.Skipped));
             }
         }
         else
