@@ -241,8 +241,7 @@ public class TaxJarManager
 
     protected async Task LogRequestAsync(HttpMethod method, string url, string requestBody, int statusCode, string responseBody)
     {
-        var requestType = _requestType;
-        await LogDebugAsync($"TaxJar [{requestType}] {method} {url} - status code: {statusCode}{Environment.NewLine}Request: {requestBody}{Environment.NewLine}Response: {responseBody}");
+        await LogDebugAsync($"TaxJar [{_requestType}] {method} {url} - status code: {statusCode}{Environment.NewLine}Request: {requestBody}{Environment.NewLine}Response: {responseBody}");
 
         if (!_taxJarSettings.EnableLogging)
             return;
@@ -252,7 +251,7 @@ public class TaxJarManager
             var customer = await _workContext.GetCurrentCustomerAsync();
             await _taxTransactionLogService.InsertTaxTransactionLogAsync(new TaxTransactionLog
             {
-                RequestTypeId = (int)requestType,
+                RequestTypeId = (int)_requestType,
                 StatusCode = statusCode,
                 Url = $"{method} {url}",
                 RequestMessage = requestBody,
@@ -669,7 +668,7 @@ public class TaxJarManager
     public async Task<IList<NexusRegion>> GetNexusRegionsAsync()
     {
         var key = _staticCacheManager.PrepareKeyForDefaultCache(TaxJarDefaults.NexusRegionsCacheKey, _taxJarSettings.UseSandbox);
-        var regions = await _staticCacheManager.GetAsync<List<NexusRegion>>(key, (List<NexusRegion>)null);
+        var regions = await _staticCacheManager.GetAsync<List<NexusRegion>>(key);
         if (regions != null)
             return regions;
 
@@ -724,7 +723,7 @@ public class TaxJarManager
     {
         var key = _staticCacheManager.PrepareKeyForDefaultCache(TaxJarDefaults.CategoriesCacheKey, _taxJarSettings.UseSandbox);
         key.CacheTime = TaxJarDefaults.AccountCacheTime;
-        var categories = await _staticCacheManager.GetAsync<List<TaxJarCategory>>(key, (List<TaxJarCategory>)null);
+        var categories = await _staticCacheManager.GetAsync<List<TaxJarCategory>>(key);
         if (categories != null)
             return categories;
 
@@ -1236,7 +1235,7 @@ public class TaxJarManager
                     {
                         Id = string.Empty,
                         Quantity = 1,
-                        Amount = new decimal(100),
+                        Amount = 100,
                         ProductTaxCode = await GetProductTaxCodeAsync(taxCategoryId)
                     }
                 };
@@ -1246,11 +1245,10 @@ public class TaxJarManager
 
                 var amountToCollect = tax.AmountToCollect ?? decimal.Zero;
                 var combinedTaxRate = tax.Breakdown?.CombinedTaxRate ?? decimal.Zero;
-                var rate = amountToCollect > decimal.Zero && combinedTaxRate > decimal.Zero &&
+                return amountToCollect > decimal.Zero && combinedTaxRate > decimal.Zero &&
                     Math.Abs((combinedTaxRate * 100) - amountToCollect) <= 0.01m
                         ? combinedTaxRate * 100
                         : amountToCollect;
-                return rate;
             });
         if (!string.IsNullOrEmpty(error))
             return (decimal.Zero, error, null);

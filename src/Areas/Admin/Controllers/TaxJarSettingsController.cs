@@ -237,10 +237,10 @@ public class TaxJarSettingsController : BaseAdminController
 
         model.TaxTransactionLogSearchModel.SetGridPageSize();
         model.TaxTransactionLogSearchModel.AvailableRequestTypes = (await TaxRequestType.CartTax.ToSelectListAsync(false))
-            .Where(type => type.Value != 0.ToString())
+            .Where(type => type.Value != "0")
             .Select(type => new SelectListItem(type.Text, type.Value)).ToList();
         model.TaxTransactionLogSearchModel.AvailableRequestTypes.Insert(0,
-            new SelectListItem(await _localizationService.GetResourceAsync("ZENDATRA.TaxJar.Common.All"), $"{0}"));
+            new SelectListItem(await _localizationService.GetResourceAsync("ZENDATRA.TaxJar.Common.All"), "0"));
 
         model.TaxOriginAddressWarning = await PrepareTaxOriginAddressWarningAsync(_taxJarSettings.TaxOriginAddressType);
         if (!string.IsNullOrEmpty(model.TaxOriginAddressWarning))
@@ -269,7 +269,7 @@ public class TaxJarSettingsController : BaseAdminController
         await _vsn.RefreshRegisterAsync();
 
         if (!ModelState.IsValid)
-            return await Configure((string)null);
+            return await Configure();
 
         await _taxJarManager.ClearAccountCacheAsync();
 
