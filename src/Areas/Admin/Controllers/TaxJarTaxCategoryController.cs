@@ -61,7 +61,7 @@ public class TaxJarTaxCategoryController : Nop.Web.Areas.Admin.Controllers.TaxCo
 
     #region Methods
 
-    [CheckPermission("Configuration.ManageTaxSettings")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_TAX_SETTINGS)]
     public override async Task<IActionResult> Categories()
     {
         if (!await _taxPluginManager.IsPluginActiveAsync(TaxJarDefaults.SystemName))
@@ -84,7 +84,7 @@ public class TaxJarTaxCategoryController : Nop.Web.Areas.Admin.Controllers.TaxCo
     }
 
     [HttpPost]
-    [CheckPermission("Configuration.ManageTaxSettings")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_TAX_SETTINGS)]
     public override async Task<IActionResult> Categories(Nop.Web.Areas.Admin.Models.Tax.TaxCategorySearchModel searchModel)
     {
         if (!await _taxPluginManager.IsPluginActiveAsync(TaxJarDefaults.SystemName))
@@ -127,7 +127,7 @@ public class TaxJarTaxCategoryController : Nop.Web.Areas.Admin.Controllers.TaxCo
     }
 
     [HttpPost]
-    [CheckPermission("Configuration.ManageTaxSettings")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_TAX_SETTINGS)]
     public async Task<IActionResult> TaxCategoryUpdate(TaxCategoryModel model)
     {
         if (!ModelState.IsValid)
@@ -144,7 +144,7 @@ public class TaxJarTaxCategoryController : Nop.Web.Areas.Admin.Controllers.TaxCo
     }
 
     [HttpPost]
-    [CheckPermission("Configuration.ManageTaxSettings")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_TAX_SETTINGS)]
     public async Task<IActionResult> TaxCategoryAdd(TaxCategoryModel model)
     {
         if (!await _taxPluginManager.IsPluginActiveAsync(TaxJarDefaults.SystemName))
@@ -153,8 +153,7 @@ public class TaxJarTaxCategoryController : Nop.Web.Areas.Admin.Controllers.TaxCo
         if (!ModelState.IsValid)
             return ErrorJson(ModelState.SerializeErrors());
 
-        var taxCategory = new TaxCategory();
-        taxCategory = model.ToEntity(taxCategory);
+        var taxCategory = model.ToEntity(new TaxCategory());
         await _taxCategoryService.InsertTaxCategoryAsync(taxCategory);
 
         if (!string.IsNullOrWhiteSpace(model.ProductTaxCode))
@@ -164,7 +163,7 @@ public class TaxJarTaxCategoryController : Nop.Web.Areas.Admin.Controllers.TaxCo
     }
 
     [HttpPost]
-    [CheckPermission("Configuration.ManageTaxSettings")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_TAX_SETTINGS)]
     public override async Task<IActionResult> CategoryDelete(int id)
     {
         if (!await _taxPluginManager.IsPluginActiveAsync(TaxJarDefaults.SystemName))
@@ -183,7 +182,7 @@ public class TaxJarTaxCategoryController : Nop.Web.Areas.Admin.Controllers.TaxCo
 
     [HttpPost, ActionName("Categories")]
     [FormValueRequired("importCategories")]
-    [CheckPermission("Configuration.ManageTaxSettings")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_TAX_SETTINGS)]
     public async Task<IActionResult> ImportCategories()
     {
         if (!await _taxPluginManager.IsPluginActiveAsync(TaxJarDefaults.SystemName))
@@ -206,7 +205,7 @@ public class TaxJarTaxCategoryController : Nop.Web.Areas.Admin.Controllers.TaxCo
 
     [HttpPost, ActionName("Categories")]
     [FormValueRequired("deleteImportedCategories")]
-    [CheckPermission("Configuration.ManageTaxSettings")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_TAX_SETTINGS)]
     public async Task<IActionResult> DeleteImportedCategories()
     {
         if (!await _taxPluginManager.IsPluginActiveAsync(TaxJarDefaults.SystemName))
